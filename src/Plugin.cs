@@ -21,7 +21,7 @@ namespace SecondServer
     [BepInDependency(Jotunn.Main.ModGuid)]
     [BepInDependency(SeneaL.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("prilelin.2ndLocalRules", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("calvaza.buildbeacon", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("xaivous.buildbeacon", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("NorseSense", BepInDependency.DependencyFlags.SoftDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
     // Server and client need the same rules, so both use one config: the server's.

@@ -1,0 +1,15 @@
+/*
+ * Binds nothing yet. Plugin.Awake calls WorldLevelDamage.Bind, and nothing else of this feature is in the
+ * plug-in: no setting, type or effect of it is shown anywhere, so none is bound.
+ */
+using BepInEx.Configuration;
+
+namespace SecondServer
+{
+    internal static class WorldLevelDamage
+    {
+        internal static void Bind(ConfigFile cfg)
+        {
+        }
+    }
+}
