@@ -99,7 +99,6 @@ namespace BepInEx.Configuration
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -110,7 +109,6 @@ namespace BepInEx.Configuration
 
         public override object Clamp(object value) =>
             MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override bool IsValid(object value) => Clamp(value).Equals(value);
         public override string ToDescriptionString() =>
             string.Create(CultureInfo.InvariantCulture, $"# Acceptable value range: From {MinValue} to {MaxValue}");
     }

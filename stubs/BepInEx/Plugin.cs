@@ -50,13 +50,11 @@ namespace BepInEx
 
     public static class Paths
     {
-        public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
         public static string PluginPath { get; private set; }
 
         public static void SetRoot(string bepInExRoot)
         {
-            BepInExRootPath = bepInExRoot;
             ConfigPath = Path.Combine(bepInExRoot, "config");
             PluginPath = Path.Combine(bepInExRoot, "plugins");
         }

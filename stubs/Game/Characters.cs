@@ -58,5 +58,5 @@ public class CharacterDrop : MonoBehaviour
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center }
+    public enum MessageType { Center = 2 }
 }

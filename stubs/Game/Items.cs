@@ -24,13 +24,12 @@ public class ItemDrop : MonoBehaviour
     {
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
-        public int m_quality = 1;
         public Vector2i m_gridPos;
         public bool m_equipped;
         public Dictionary<string, string> m_customData = new();
         public byte m_worldLevel;
 
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Shield }
+        public enum ItemType { None, OneHandedWeapon = 3, Shield = 5 }
 
         [Serializable]
         public class SharedData

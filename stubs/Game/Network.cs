@@ -41,7 +41,6 @@ public class ZNetPeer
 {
     public string m_playerName;
     public ZRpc m_rpc;
-    public long m_uid;
 }
 
 public class ZRpc

@@ -15,7 +15,6 @@ public class SpawnSystem : MonoBehaviour
     [Serializable]
     public class SpawnData
     {
-        public string m_name;
         public GameObject m_prefab;
         public bool m_insidePlayerBase;
     }

@@ -23,9 +23,9 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel { EveryoneMustHaveMod = 2 }
 
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum VersionStrictness { Minor = 3 }
 
-    public enum AdminOnlyStrictness { IfOnServer, Always }
+    public enum AdminOnlyStrictness { Always = 1 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute

@@ -20,7 +20,6 @@ namespace NorseSense
 
     public enum SpawnClass : byte
     {
-        None = 0,
         Protected = 2,
         Steep = 3,
         Exposed = 4,

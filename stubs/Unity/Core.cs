@@ -52,28 +52,24 @@ namespace UnityEngine
             else obj._dead = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        public static GameObject Instantiate(GameObject original, Transform parent) => Instantiate(original, parent, false);
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
             var copy = Instantiate(original, null, false);
-            var t = copy is GameObject g ? g.transform : ((Component)(Object)copy).transform;
-            t.position = position;
-            t.rotation = rotation;
+            copy.transform.position = position;
+            copy.transform.localRotation = rotation;
             return copy;
         }
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
         {
-            var source = original is Component oc ? oc.gameObject : original as GameObject;
-            if (source == null) return (T)((Object)original).MemberwiseClone();
             var map = new Dictionary<object, object>();
             var pairs = new List<(Component, Component)>();
-            var copy = CopyTree(source, map, pairs);
-            copy.name = source.name + "(Clone)";
+            var copy = CopyTree(original, map, pairs);
+            copy.name = original.name + "(Clone)";
             foreach (var (from, to) in pairs) CopyFields(from, to, map);
             copy.transform.SetParent(parent, worldPositionStays);
             foreach (var (_, to) in pairs) if (to is MonoBehaviour m) EngineLoop.Call(m, "Awake");
-            return (T)map[original];
+            return copy;
         }
 
         static GameObject CopyTree(GameObject source, Dictionary<object, object> map, List<(Component, Component)> pairs)
@@ -236,18 +232,13 @@ namespace UnityEngine
         internal readonly List<Transform> _children = new List<Transform>();
         [SerializeField] Vector3 _localPosition;
         [SerializeField] Quaternion _localRotation = Quaternion.identity;
-        [SerializeField] Vector3 _localScale = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value); }
         public void SetParent(Transform parent, bool worldPositionStays = true)
         {
-            Vector3 pos = position, scale = lossyScale;
-            Quaternion rot = rotation;
+            Vector3 pos = position;
             SetParentRaw(parent);
-            if (!worldPositionStays) return;
-            position = pos;
-            rotation = rot;
-            _localScale = _parent is null ? scale : Div(scale, _parent.lossyScale);
+            if (worldPositionStays) position = pos;
         }
         internal void SetParentRaw(Transform parent)
         {
@@ -257,23 +248,15 @@ namespace UnityEngine
         }
 
         public virtual Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
+        // Nothing here is rotated or scaled as a parent, so a position is the parent's plus the local one.
         public Vector3 position
         {
-            get => _parent is null ? localPosition : _parent.position + Vector3.Scale(_parent.lossyScale, localPosition);
-            set => localPosition = _parent is null ? value : Div(value - _parent.position, _parent.lossyScale);
+            get => _parent is null ? localPosition : _parent.position + localPosition;
+            set => localPosition = _parent is null ? value : value - _parent.position;
         }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
-        public Quaternion rotation
-        {
-            get => _parent is null ? _localRotation : _parent.rotation * _localRotation;
-            set => _localRotation = _parent is null ? value : _parent.rotation.Inverse * value;
-        }
-        public Vector3 localScale { get => _localScale; set => _localScale = value; }
-        public Vector3 lossyScale => _parent is null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
-        static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(a.x / b.x, a.y / b.y, a.z / b.z);
+        public Vector3 lossyScale => Vector3.one;
 
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
         public Transform Find(string n) => _children.FirstOrDefault(c => c.name == n);
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
     }

@@ -13,7 +13,7 @@ namespace UnityEngine
     using UnityEngine.Rendering;
 
     public enum LineAlignment { View, TransformZ }
-    public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
+    public enum ForceMode { VelocityChange = 2 }
 
     public class Renderer : Component
     {
@@ -51,8 +51,7 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity;
-        // A body of mass 1: Force and Acceleration act over the frame, Impulse and VelocityChange at once.
-        public void AddForce(Vector3 force, ForceMode mode)
-            => velocity += mode == ForceMode.Force || mode == ForceMode.Acceleration ? force * Time.deltaTime : force;
+        // VelocityChange, the one mode used, changes the velocity at once.
+        public void AddForce(Vector3 force, ForceMode mode) => velocity += force;
     }
 }

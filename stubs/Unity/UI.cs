@@ -28,7 +28,6 @@ namespace UnityEngine.Events
         [NonSerialized] List<UnityAction> _listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public int GetPersistentEventCount() => m_PersistentCalls.Count;
         public string GetPersistentMethodName(int index) => m_PersistentCalls[index].m_MethodName;
         // What the editor records when a call is wired up in a prefab.
@@ -59,7 +58,6 @@ namespace UnityEngine.UI
     {
         public Color color = Color.white;
         public bool raycastTarget = true;
-        public Sprite sprite;
     }
 }
 
@@ -93,7 +91,6 @@ namespace TMPro
         public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = value; text = m_Text; } }
 
         public void ActivateInputField() => isFocused = true;
-        public void DeactivateInputField() => isFocused = false;
         public void ForceLabelUpdate() { if (textComponent) textComponent.text = m_Text; }
     }
 }
