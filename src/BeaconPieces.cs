@@ -317,10 +317,10 @@ internal static class BeaconPieces
         private static void Postfix(CircleProjector __instance)
         {
             var lift = RingHeight.Value;
-            if (lift <= 0 || !Lifted.Contains(__instance)) return;
-            // Post runs with posts off too, so strips made earlier are disabled rather than left
-            // standing.
-            var posts = RingPosts.Value;
+            if (!Lifted.Contains(__instance)) return;
+            // Post runs with posts off and at height 0 too, so strips made earlier are disabled
+            // rather than left standing; at 0 the dashes stay where Update put them.
+            var posts = RingPosts.Value && lift > 0;
             foreach (var segment in Segments(__instance))
             {
                 if (segment == null) continue;

@@ -170,6 +170,11 @@ namespace SecondServer.Tests
                     Assert.True(Post(dash, side).GetPosition(1) == at);
                 }
             }
+            Set(B, "Ring height", 0f);
+            Host.Frames(1);
+            Assert.All(dashes, d => Assert.False(Post(d, "").enabled || Post(d, "_In").enabled));
+            Set(B, "Ring height", 3f);
+            Host.Frames(1);
             Set(B, "Ring posts", false);
             Host.Frames(1);
             Assert.All(dashes, d => Assert.False(Post(d, "").enabled || Post(d, "_In").enabled));
