@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
+using SeneaLUI;
 using SeneaLUI.Inv;
 using UnityEngine;
 using Xunit;
@@ -196,7 +197,8 @@ namespace SecondServer.Tests
             grave.Interact(me, false, false); // full bag: everything stays in the grave
             Assert.Equal(3, ginv.NrOfItems());
             fill.ForEach(i => inv.RemoveItem(i));
-            Assert.Equal(3, Transfer.TakeAll(inv, ginv, null));
+            UiPlugin.TakeAllButton.onClick.Invoke();
+            Assert.Equal(0, ginv.NrOfItems());
             Assert.Equal("02 12 03", Cells(a, b, p));
             Assert.Equal(15, Assert.Single(inv.GetAllItems(), i => i.m_shared.m_name == "Wood").m_stack);
             Assert.False(Slots.Manual);
@@ -205,7 +207,7 @@ namespace SecondServer.Tests
             var c = Put(other.GetInventory(), 0, 3);
             var theirs = Die(other);
             theirs.Interact(me, false, false);
-            Assert.Equal(1, Transfer.TakeAll(inv, theirs.GetInventory(), null));
+            UiPlugin.TakeAllButton.onClick.Invoke();
             Assert.Equal("00 03", Cells(c, p));
         }
 

@@ -1,11 +1,10 @@
 /*
  * J16 server status file (frames on a dedicated server) and J21 an admin's changed synced settings
- * sent when SeneaL UI's mods view closes. A 61 s frame passes any write deadline left by a test.
+ * sent to the server's end when SeneaL UI's mods view closes. A 61 s frame passes any write deadline
+ * left by a test.
  */
 using System.IO;
 using BepInEx;
-using HarmonyLib;
-using Jotunn.Managers;
 using Xunit;
 
 namespace SecondServer.Tests
@@ -58,10 +57,7 @@ namespace SecondServer.Tests
             Dedicated();
             Clear();
             Directory.CreateDirectory(Status + ".tmp");
-            var log = new StringWriter();
-            var console = System.Console.Out;
-            System.Console.SetOut(log);
-            Later(() => System.Console.SetOut(console));
+            var log = Log();
             Host.Frames(1, 61);
             Directory.Delete(Status + ".tmp");
             Assert.Contains("[Warning: 2ndServer] Server status: could not write " + Status, log.ToString());
@@ -71,42 +67,53 @@ namespace SecondServer.Tests
             Assert.Contains("players=0", Read());
         }
 
-        private string _sent;
+        private StringWriter Log()
+        {
+            var log = new StringWriter();
+            var console = System.Console.Out;
+            System.Console.SetOut(log);
+            Later(() => System.Console.SetOut(console));
+            return log;
+        }
 
+        // a local player, on the server's admin list or not
         private void Admin(bool on)
         {
-            var set = AccessTools.PropertySetter(typeof(SynchronizationManager), "PlayerIsAdmin");
-            bool old = SynchronizationManager.Instance.PlayerIsAdmin;
-            set.Invoke(SynchronizationManager.Instance, new object[] { on });
-            Later(() => set.Invoke(SynchronizationManager.Instance, new object[] { old }));
-            ZRoutedRpc.instance.Register<string>("JotunnConfigSync", (_, text) => _sent = text);
+            long id = (Player.m_localPlayer = Make<Player>()).GetPlayerID();
+            if (!on) return;
+            ZNet.instance.m_adminList.Add(id);
+            Later(() => ZNet.instance.m_adminList.Remove(id));
         }
+
+        private const string Received = "[Info   : Jotunn] Config sync: received ";
 
         [Fact]
         public void AdminClosingModsViewSendsChangedSyncedSetting()
         {
             Admin(true);
+            var log = Log();
             Set("Combat", "World-level fists", false);
             SeneaLUI.Hud.ModsView.SetOpen(false);
-            Assert.Contains("prilelin.2ndServer\tCombat\tWorld-level fists\tfalse", _sent);
+            Assert.Contains(Received + "1 setting(s) from peer 1", log.ToString());
         }
 
         [Fact]
         public void OpeningNonAdminOrNoZNetSendsNothing()
         {
             Admin(true);
+            var log = Log();
             Set("Combat", "Fists bonus multiplier", 3.25f);
             SeneaLUI.Hud.ModsView.SetOpen(true);
-            Assert.Null(_sent);
+            Assert.DoesNotContain(Received, log.ToString());
             ZNet net = ZNet.instance;
             ZNet.instance = null;
             Later(() => ZNet.instance = net);
             SeneaLUI.Hud.ModsView.SetOpen(false);
-            Assert.Null(_sent);
+            Assert.DoesNotContain(Received, log.ToString());
             ZNet.instance = net;
             Admin(false);
             SeneaLUI.Hud.ModsView.SetOpen(false);
-            Assert.Null(_sent);
+            Assert.DoesNotContain(Received, log.ToString());
         }
     }
 }

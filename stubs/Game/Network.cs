@@ -1,7 +1,7 @@
 /*
  * Stands in for the game's network (the game can't be had here). One process plays every peer:
  * this peer is also the server. ZNet (dedicated flag, world, connected peers, network time),
- * peers and their RPC link with its last ping, routed RPCs delivered at once to this peer's
+ * admin list, peers and their RPC link with its last ping, routed RPCs delivered at once to this peer's
  * handlers, the prefab scene, and net views whose ZDO keeps values per key and an owner.
  */
 using System;
@@ -21,6 +21,9 @@ public class ZNet : MonoBehaviour
     // Set by the host that starts the game as a dedicated server.
     public bool m_dedicated;
     public List<ZNetPeer> m_peers = new();
+    // Player ids of the server's admins, filled by whoever runs the server (the game keeps the
+    // list in a file beside the world).
+    public List<long> m_adminList = new();
 
     private void Awake()
     {

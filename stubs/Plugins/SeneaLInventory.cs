@@ -3,7 +3,7 @@
  * of the player's bag: the vanilla 8-wide bag with one widget row under the 4 main rows, holding the
  * action cells (x 0-2), the food quick cells (x 3-5) and two dead cells (x 6-7); cells the player
  * locked stay empty when it sorts items in. Also its grave loot: the smart grab run when one's own
- * grave is opened, the Take All button and the stack collecting after a grab.
+ * grave is opened, the Take All its button runs and the stack collecting after a grab.
  */
 using System;
 using System.Collections.Generic;

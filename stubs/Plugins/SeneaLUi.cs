@@ -2,8 +2,8 @@
  * Stands in for SeneaL UI, an outside plug-in that can't be had here: its plug-in class (its own
  * settings, its own Harmony patches, its views run by the frames), its text box (a SeneaL API input
  * dialog in place of the game's panel, shown by PopupView from its own dialog, gold buttons and
- * search box), its build panel text (BuildInfoView) and its mods view's open state. The inventory
- * part is in SeneaLInventory.cs.
+ * search box), its build panel text (BuildInfoView), its mods view's open state and its container
+ * view's Take All button. The inventory part is in SeneaLInventory.cs.
  */
 using System;
 using System.Linq;
@@ -14,6 +14,7 @@ using HarmonyLib;
 using SeneaL.API;
 using SeneaLUI.Components;
 using SeneaLUI.Hud;
+using SeneaLUI.Inv;
 using SeneaLUI.Patches;
 using SeneaLUI.Theme;
 using TMPro;
@@ -27,6 +28,7 @@ namespace SeneaLUI
     public class UiPlugin : BaseUnityPlugin
     {
         public static ConfigEntry<bool> ReplaceTextBox, SmartGrabOnOpen;
+        public static Button TakeAllButton;
 
         private void Awake()
         {
@@ -38,6 +40,9 @@ namespace SeneaLUI
             harmony.CreateClassProcessor(typeof(DeathPatches)).Patch();
             gameObject.AddComponent<PopupView>();
             gameObject.AddComponent<BuildInfoView>();
+            // the container view's Take All: the open container into the local player's bag
+            TakeAllButton = new GameObject("take all", typeof(Button)).GetComponent<Button>();
+            TakeAllButton.onClick.AddListener(() => Transfer.TakeAll(Player.m_localPlayer.GetInventory(), Slots.Current.GetInventory(), null));
         }
     }
 }
