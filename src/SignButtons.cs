@@ -528,8 +528,8 @@ namespace SecondServer
                 // Skips the patch without the dialog UI, and logs when that UI is loaded but a
                 // member is missing.
                 if (!Active || PopupView == null) return false;
-                if (!SeneaLReady) _log.LogWarning("Sign buttons: SeneaL UI changed; its sign text box gets no buttons");
-                return SeneaLReady;
+                if (!SeneaLReady || TargetMethod() == null) _log.LogWarning("Sign buttons: SeneaL UI changed; its sign text box gets no buttons");
+                return SeneaLReady && TargetMethod() != null;
             }
             static System.Reflection.MethodBase TargetMethod() => AccessTools.Method(PopupView, "Apply");
             static void Postfix(object __instance, object d)
