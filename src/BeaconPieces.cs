@@ -252,8 +252,7 @@ internal static class BeaconPieces
             foreach (var beacon in beacons)
                 if (beacon is Component component && component != null && AreaMarker.GetValue(beacon) is CircleProjector area && area != null)
                     Lifted.Add(area);
-        var shown = Shown;
-        shown.Clear();
+        Shown.Clear();
         foreach (var ring in rings)
         {
             if (ring.Piece == null || ring.Beacon == null || AreaMarker.GetValue(ring.Beacon) is not CircleProjector areaMarker || areaMarker == null) continue;
@@ -274,14 +273,14 @@ internal static class BeaconPieces
                 marker.m_nrOfSegments = Mathf.Max(20, Mathf.RoundToInt(ring.Radius * 2));
             }
             if (marker.gameObject.activeSelf != active) marker.gameObject.SetActive(active);
-            shown.Add(ring.Piece);
+            Shown.Add(ring.Piece);
         }
         List<Component> stale = null;
         foreach (var kv in PieceMarkers)
         {
             if (kv.Key == null || kv.Value == null) // piece destroyed (our child too)
                 (stale ??= new List<Component>()).Add(kv.Key);
-            else if (!shown.Contains(kv.Key) && kv.Value.gameObject.activeSelf) // ringless or piece unlinked
+            else if (!Shown.Contains(kv.Key) && kv.Value.gameObject.activeSelf) // ringless or piece unlinked
                 kv.Value.gameObject.SetActive(false);
         }
         if (stale != null) foreach (var piece in stale) PieceMarkers.Remove(piece);

@@ -82,7 +82,7 @@ namespace SecondServer
                 // updated. Multiplying it would feed the product back into its own base and grow
                 // it on every update.
                 if (food is SE_Stats base_ && !ReferenceEquals(food, __instance))
-                    ((SE_Stats)__instance).m_healthRegenMultiplier
+                    __instance.m_healthRegenMultiplier
                         = base_.m_healthRegenMultiplier * HealthRegen.Value;
             }
         }

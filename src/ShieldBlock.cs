@@ -53,7 +53,7 @@ namespace SecondServer
                 float level = _tooltipDepth > 0 ? _tooltipWorldLevel : __instance.m_worldLevel;
 
                 if (level > 0f)
-                    __result = __result + level * Bonus.Value;
+                    __result += level * Bonus.Value;
             }
         }
 

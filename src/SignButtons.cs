@@ -189,7 +189,7 @@ namespace SecondServer
             // lands on -204.
             rt.localPosition = new Vector3(state.x + w * rt.pivot.x, _vanillaH * (rt.pivot.y - 0.5f), 0);
             if (swatch.HasValue) AddSwatch(rt, swatch.Value, _vanillaH * .5f);
-            state.x = state.x + (w + Gap);
+            state.x += w + Gap;
         }
 
         /// <summary>
@@ -316,23 +316,19 @@ namespace SecondServer
             }
             if (state.cancel == null) { _log.LogInfo(role.ToString()); _log.LogWarning("Sign buttons: the text box's Cancel button wasn't found, no buttons added"); return null; }
             _vanillaPanel = (RectTransform)state.cancel.transform.parent;
-            var band = _vanillaPanel; // the panel grows for the row: see VanillaLayout
             _vanillaGrown = false;
             _kept.Clear();
             _fieldSaved = false;
             _vanillaButtons.Clear();
-            foreach (var b in band.GetComponentsInChildren<Button>(true))
-                if (b.transform.parent == band && b.gameObject.activeSelf) _vanillaButtons.Add((RectTransform)b.transform);
+            foreach (var b in _vanillaPanel.GetComponentsInChildren<Button>(true))
+                if (b.transform.parent == _vanillaPanel && b.gameObject.activeSelf) _vanillaButtons.Add((RectTransform)b.transform);
             _vanillaH = Mathf.Min(((RectTransform)state.cancel.transform).rect.height, RowH);
             state.row = new GameObject(RowName, typeof(RectTransform));
-            state.row.transform.SetParent(band, false);
+            state.row.transform.SetParent(_vanillaPanel, false);
             state.x = -RowWidth * .5f;
             AddButton("Size", SizeW, null, () => Insert($"<size={Size.Value}>"), ref state);
             foreach (var (tag, color) in Colors)
-            {
-                string t = tag;
-                AddButton("", SwatchW, color, () => Insert(t), ref state);
-            }
+                AddButton("", SwatchW, color, () => Insert(tag), ref state);
             AddButton("☠", SkullW, null, Skull, ref state);
             return state.row;
         }
@@ -531,7 +527,7 @@ namespace SecondServer
                 if (!SeneaLReady || TargetMethod() == null) _log.LogWarning("Sign buttons: SeneaL UI changed; its sign text box gets no buttons");
                 return SeneaLReady && TargetMethod() != null;
             }
-            static System.Reflection.MethodBase TargetMethod() => AccessTools.Method(PopupView, "Apply");
+            static MethodBase TargetMethod() => AccessTools.Method(PopupView, "Apply");
             static void Postfix(object __instance, object d)
             {
                 // Only the dialog remembered by RequestTextPatch shows the row, and only while it
