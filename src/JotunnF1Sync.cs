@@ -26,7 +26,7 @@ namespace SecondServer
         {
             private static bool Prepare()
             {
-                return Chainloader.PluginInfos.ContainsKey("seneaL.valheim.ui") && Synchronize != null && TargetMethod() != null;
+                return Chainloader.PluginInfos.ContainsKey(SeneaL.Guid) && Synchronize != null && TargetMethod() != null;
             }
 
             private static MethodBase TargetMethod()

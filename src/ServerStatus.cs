@@ -39,7 +39,7 @@ namespace SecondServer
         {
             ZNet net = ZNet.instance;
             if (net == null || !net.IsDedicated() || Time.realtimeSinceStartup < _next) return;
-            _next = Time.realtimeSinceStartup + 5f;
+            _next = Time.realtimeSinceStartup + Interval;
 
             try
             {

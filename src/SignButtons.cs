@@ -352,11 +352,11 @@ namespace SecondServer
         static readonly PropertyInfo DialogsTop = ApiDialogs == null ? null : AccessTools.Property(ApiDialogs, "Top");
         static readonly PropertyInfo DialogIsOpen = ApiDialog == null ? null : AccessTools.Property(ApiDialog, "IsOpen");
         static readonly MethodInfo Submit = ApiInputDialog == null ? null : AccessTools.Method(ApiInputDialog, "Submit");
-        static readonly Type PopupView = SeneaLType("seneaL.valheim.ui", "SeneaLUI.Hud.PopupView");
-        static readonly Type UiDialog = SeneaLType("seneaL.valheim.ui", "SeneaLUI.Components.Dialog");
-        static readonly Type GoldButton = SeneaLType("seneaL.valheim.ui", "SeneaLUI.Components.GoldButton");
-        static readonly Type SearchBox = SeneaLType("seneaL.valheim.ui", "SeneaLUI.Components.SearchBox");
-        static readonly Type TextStyles = SeneaLType("seneaL.valheim.ui", "SeneaLUI.Theme.TextStyles");
+        static readonly Type PopupView = SeneaLType(SeneaL.Guid, "SeneaLUI.Hud.PopupView");
+        static readonly Type UiDialog = SeneaLType(SeneaL.Guid, "SeneaLUI.Components.Dialog");
+        static readonly Type GoldButton = SeneaLType(SeneaL.Guid, "SeneaLUI.Components.GoldButton");
+        static readonly Type SearchBox = SeneaLType(SeneaL.Guid, "SeneaLUI.Components.SearchBox");
+        static readonly Type TextStyles = SeneaLType(SeneaL.Guid, "SeneaLUI.Theme.TextStyles");
         static readonly FieldInfo Ask = Field(PopupView, "_ask");
         static readonly FieldInfo Ok = Field(PopupView, "_ok");
         static readonly FieldInfo Mid = Field(PopupView, "_mid");
@@ -393,8 +393,7 @@ namespace SecondServer
             if (_seneaLRow == null) _seneaLRow = CreateSeneaLRow(panel);
             _seneaLRow.SetActive(true);
 
-            float w = SizeW + SwatchW * Colors.Length + SkullW + Gap * (Colors.Length + 1);
-            float pw = Mathf.Max(panel.sizeDelta.x, w + SkullW);
+            float pw = Mathf.Max(panel.sizeDelta.x, RowWidth + SkullW);
             float ph = panel.sizeDelta.y + RowH + 14;
             SetSize.Invoke(ask, new object[] { pw, ph });
             // The dialog's own buttons move up by the height the panel grew.
@@ -404,7 +403,7 @@ namespace SecondServer
                 var rt = btn == null ? null : (RectTransform)ButtonRoot.GetValue(btn);
                 if (rt != null && rt.gameObject.activeSelf) rt.anchoredPosition += new Vector2(0, RowH + 14);
             }
-            ((RectTransform)_seneaLRow.transform).anchoredPosition = new Vector2((pw - w) * .5f, -(ph - 28 - RowH));
+            ((RectTransform)_seneaLRow.transform).anchoredPosition = new Vector2((pw - RowWidth) * .5f, -(ph - 28 - RowH));
 
             // From now on the buttons write into the dialog's input, with no remembered caret yet.
             _field = SearchInput.GetValue(Input.GetValue(view)) as TMP_InputField;
@@ -418,12 +417,11 @@ namespace SecondServer
         /// </summary>
         static GameObject CreateSeneaLRow(RectTransform panel)
         {
-            float w = SizeW + SwatchW * Colors.Length + SkullW + Gap * (Colors.Length + 1);
             var host = new GameObject(RowName, typeof(RectTransform));
             var rt = (RectTransform)host.transform;
             rt.SetParent(panel, false);
             rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0, 1); // top-left, the panel grows down
-            rt.sizeDelta = new Vector2(w, RowH);
+            rt.sizeDelta = new Vector2(RowWidth, RowH);
 
             // The dark button text style is read from a static field, or else from a static
             // property; it is null when neither exists.
