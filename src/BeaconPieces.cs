@@ -349,15 +349,15 @@ internal static class BeaconPieces
         if (line == null)
         {
             if (!show) return; // no strip yet to switch off
-            Renderer material = null;
+            Renderer dash = null;
             // Takes the first renderer under the segment that isn't a LineRenderer, so the post
             // strips themselves are never picked, for the material and width.
             foreach (var renderer in segment.GetComponentsInChildren<Renderer>(true))
-                if (renderer is not LineRenderer) { material = renderer; break; }
-            if (material == null || material.sharedMaterial == null) return;
+                if (renderer is not LineRenderer) { dash = renderer; break; }
+            if (dash == null || dash.sharedMaterial == null) return;
             // the segment's cross piece is the dash's width
-            var size = material.localBounds.size;
-            var scale = material.transform.lossyScale;
+            var size = dash.localBounds.size;
+            var scale = dash.transform.lossyScale;
             // Width is the dash's larger horizontal extent in world units, clamped to 0.06–4; a
             // mesh 0.5 wide at scale 0.4 gives 0.2.
             var width = Mathf.Clamp(Mathf.Max(Mathf.Abs(size.x * scale.x), Mathf.Abs(size.z * scale.z)), 0.06f, 4f);
@@ -365,7 +365,7 @@ internal static class BeaconPieces
             go.transform.SetParent(segment.transform, false);
             go.transform.localRotation = Quaternion.Euler(0f, yaw, 0f);
             line = go.AddComponent<LineRenderer>();
-            line.sharedMaterial = material.sharedMaterial;
+            line.sharedMaterial = dash.sharedMaterial;
             line.useWorldSpace = true;
             line.alignment = LineAlignment.TransformZ;
             line.positionCount = 2;

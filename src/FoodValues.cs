@@ -24,13 +24,13 @@ namespace SecondServer
                 "Food gives its full health, stamina and eitr until it runs out (vanilla fades it over its duration). The duration itself is unchanged.");
 
             // One inclusive range shared by all three modifiers.
-            var cheat = new AcceptableValueRange<float>(0.25f, 5f);
+            var range = new AcceptableValueRange<float>(0.25f, 5f);
             Health = Plugin.Synced(cfg, "Food and rest", "Food health modifier", 1f,
-                "Multiplies the health your food gives (not the base 25). 1 = vanilla. Item tooltips still show the vanilla value.", cheat);
+                "Multiplies the health your food gives (not the base 25). 1 = vanilla. Item tooltips still show the vanilla value.", range);
             Stamina = Plugin.Synced(cfg, "Food and rest", "Food stamina modifier", 1f,
-                "Multiplies the stamina your food gives (not the base 50). 1 = vanilla. Item tooltips still show the vanilla value.", cheat);
+                "Multiplies the stamina your food gives (not the base 50). 1 = vanilla. Item tooltips still show the vanilla value.", range);
             Eitr = Plugin.Synced(cfg, "Food and rest", "Food eitr modifier", 1f,
-                "Multiplies the eitr your food gives. 1 = vanilla. Item tooltips still show the vanilla value.", cheat);
+                "Multiplies the eitr your food gives. 1 = vanilla. Item tooltips still show the vanilla value.", range);
         }
 
         // Decay is pinned before the total is computed, and the modifiers scale only what the
@@ -56,16 +56,16 @@ namespace SecondServer
                 float healthMul = Health.Value, staminaMul = Stamina.Value, eitrMul = Eitr.Value;
                 // The exact default of 1 on all three skips the extra loop.
                 if (healthMul == 1 && staminaMul == 1 && eitrMul == 1) return;
-                float health = 0, s = 0, e = 0;
+                float foodHealth = 0, foodStamina = 0, foodEitr = 0;
                 // Sums what the foods give now, which already includes the prefix's pin when No
                 // food decay is on.
-                foreach (var food in __instance.GetFoods()) { health += food.m_health; s += food.m_stamina; e += food.m_eitr; }
+                foreach (var food in __instance.GetFoods()) { foodHealth += food.m_health; foodStamina += food.m_stamina; foodEitr += food.m_eitr; }
                 // Adding sum × (mul − 1) turns the food part into sum × mul and leaves the base
                 // untouched. Example: foods give 60, the total is 85, modifier 1.5 gives 85 + 30 =
                 // 115, and modifier 0.25 gives 85 − 45 = 40.
-                hp += health * (healthMul - 1);
-                stamina += s * (staminaMul - 1);
-                eitr += e * (eitrMul - 1);
+                hp += foodHealth * (healthMul - 1);
+                stamina += foodStamina * (staminaMul - 1);
+                eitr += foodEitr * (eitrMul - 1);
             }
         }
     }

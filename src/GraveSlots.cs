@@ -83,11 +83,11 @@ namespace SecondServer
 
             // True only when SeneaL is loaded and ready for this bag. It picks the main-row count
             // and turns on the dead or locked checks in FreeCell.
-            bool d = SeneaL.Loaded && SeneaL.Ready.Invoke(pinv);
+            bool seneaL = SeneaL.Loaded && SeneaL.Ready.Invoke(pinv);
             int width = pinv.GetWidth(), rows = SeneaL.Loaded ? SeneaL.GraveBase.Invoke(ginv) : ginv.GetHeight(); // grave loot always ran on the vanilla home layout, so it is the widget-free base here
             // Only rows that both layouts share are compared. Example: bag main rows 3 and grave
             // base 4 give 3, so grave items in row 3 or lower down are ignored.
-            int main = Mathf.Min(d ? SeneaL.MainRows.Invoke(pinv) : pinv.GetHeight(), rows);
+            int main = Mathf.Min(seneaL ? SeneaL.MainRows.Invoke(pinv) : pinv.GetHeight(), rows);
 
             // Cells, as Key values, that grave items will return to. FreeCell never hands them
             // out.
@@ -102,7 +102,7 @@ namespace SecondServer
                 if (FromGrave(item, out long t) && t <= graveTime) continue;
                 // Moving only rewrites m_gridPos. With no free cell and overflow off, the item
                 // stays where it is.
-                if (FreeCell(pinv, wanted, main, width, d, out var cell)) item.m_gridPos = cell;
+                if (FreeCell(pinv, wanted, main, width, seneaL, out var cell)) item.m_gridPos = cell;
                 else if (GraveOverflow.Value)
                 {
                     // an equipped item has to come off before it can sit in the grave
@@ -114,7 +114,7 @@ namespace SecondServer
 
         // any free bag cell where a grave item does not want to go, skipping cells SeneaL marks
         // as dead or locked
-        private static bool FreeCell(Inventory inv, HashSet<int> wanted, int rows, int width, bool seneal, out Vector2i cell)
+        private static bool FreeCell(Inventory inv, HashSet<int> wanted, int rows, int width, bool seneaL, out Vector2i cell)
         {
             // rows receives MakeRoom's main. Rows are tried bottom up, for example 3, 2, 1, 0 for
             // four rows, so the hotbar row is filled last.
@@ -124,7 +124,7 @@ namespace SecondServer
                 for (int x = 0; x < width; x++)
                 {
                     if (wanted.Contains(Key(x, row)) || inv.GetItemAt(x, row) != null) continue;
-                    if (seneal && (SeneaL.Dead.Invoke(inv, x, row) || SeneaL.Locked.Invoke(x, row))) continue;
+                    if (seneaL && (SeneaL.Dead.Invoke(inv, x, row) || SeneaL.Locked.Invoke(x, row))) continue;
                     cell = new Vector2i(x, row);
                     return true;
                 }

@@ -52,9 +52,9 @@ namespace SecondServer
                 // base.
                 __state = new Vector2(__instance.m_baseTTL, __instance.m_TTLPerComfortLevel);
 
-                float m = Duration.Value;
-                __instance.m_baseTTL *= m;
-                __instance.m_TTLPerComfortLevel *= m;
+                float modifier = Duration.Value;
+                __instance.m_baseTTL *= modifier;
+                __instance.m_TTLPerComfortLevel *= modifier;
             }
 
             private static void Finalizer(SE_Rested __instance, Vector2 __state)
@@ -75,15 +75,15 @@ namespace SecondServer
             {
                 // ObjectDB holds the registered Rested effect. When there is no database yet, the
                 // result is null and the multiplier is left as it is.
-                StatusEffect food = ObjectDB.instance
+                StatusEffect registered = ObjectDB.instance
                     ? ObjectDB.instance.GetStatusEffect(SEMan.s_statusEffectRested)
                     : null;
                 // The reference check skips the case where the registered effect is itself being
                 // updated. Multiplying it would feed the product back into its own base and grow
                 // it on every update.
-                if (food is SE_Stats base_ && !ReferenceEquals(food, __instance))
+                if (registered is SE_Stats registeredStats && !ReferenceEquals(registered, __instance))
                     __instance.m_healthRegenMultiplier
-                        = base_.m_healthRegenMultiplier * HealthRegen.Value;
+                        = registeredStats.m_healthRegenMultiplier * HealthRegen.Value;
             }
         }
     }

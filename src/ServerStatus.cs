@@ -63,12 +63,12 @@ namespace SecondServer
                 float timeout = Timeout != null ? (float)Timeout.GetValue(null) : 0f;
                 foreach (ZNetPeer p in peers)
                 {
-                    float rtt = p.m_rpc != null ? p.m_rpc.GetTimeSinceLastPing() : 0f;
+                    float sinceLastPing = p.m_rpc != null ? p.m_rpc.GetTimeSinceLastPing() : 0f;
                     // Tabs in names become spaces because tabs separate the columns. For example,
                     // a player with 3 seconds since the last ping and a timeout of 30 gives the
                     // name, 3 and 30 split by tabs.
                     sb.Append("player=").Append((p.m_playerName ?? "?").Replace('\t', ' ')).Append('\t')
-                      .Append(rtt.ToString("0", CultureInfo.InvariantCulture)).Append('\t')
+                      .Append(sinceLastPing.ToString("0", CultureInfo.InvariantCulture)).Append('\t')
                       .Append(timeout.ToString("0", CultureInfo.InvariantCulture)).Append('\n');
                 }
 

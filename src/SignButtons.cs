@@ -243,11 +243,11 @@ namespace SecondServer
             var r = panel.rect;
             float lowest = float.MaxValue;
             foreach (var b in _vanillaButtons) if (b != null) lowest = Mathf.Min(lowest, b.localPosition.y - b.rect.height * b.pivot.y);
-            // growth is the gap between the new band's top and the lowest button's bottom, at
+            // margin is the gap between the new band's top and the lowest button's bottom, at
             // least 4, or 16 when no button was recorded. Example: yMin -100, setH 50 and lowest
-            // -40 give growth 10, so a 40-high row is centred at -70.
-            float growth = lowest == float.MaxValue ? 16f : Mathf.Max(4f, lowest - (r.yMin + setH));
-            _vanillaRow.transform.localPosition = new Vector3(r.center.x, r.yMin + growth + _vanillaH * .5f, 0f);
+            // -40 give margin 10, so a 40-high row is centred at -70.
+            float margin = lowest == float.MaxValue ? 16f : Mathf.Max(4f, lowest - (r.yMin + setH));
+            _vanillaRow.transform.localPosition = new Vector3(r.center.x, r.yMin + margin + _vanillaH * .5f, 0f);
         }
 
         /// <summary>
@@ -305,16 +305,16 @@ namespace SecondServer
         static GameObject CreateVanillaRow(TextInput input)
         {
             var state = default(RowBuilder);
-            var role = new StringBuilder("Sign buttons: vanilla text box buttons:");
+            var report = new StringBuilder("Sign buttons: vanilla text box buttons:");
             foreach (var b in input.m_panel.GetComponentsInChildren<Button>(true))
             {
                 var calls = "";
                 for (var k = 0; k < b.onClick.GetPersistentEventCount(); k++) calls += b.onClick.GetPersistentMethodName(k) + " ";
                 var rt = (RectTransform)b.transform;
-                role.Append($"\n  {b.name} active={b.gameObject.activeInHierarchy} onClick=[{calls.Trim()}] pos={rt.localPosition} size={rt.rect.size} parent={b.transform.parent.name}");
+                report.Append($"\n  {b.name} active={b.gameObject.activeInHierarchy} onClick=[{calls.Trim()}] pos={rt.localPosition} size={rt.rect.size} parent={b.transform.parent.name}");
                 if (state.cancel == null && b.gameObject.activeInHierarchy && calls.Contains("OnCancel")) state.cancel = b;
             }
-            if (state.cancel == null) { _log.LogInfo(role.ToString()); _log.LogWarning("Sign buttons: the text box's Cancel button wasn't found, no buttons added"); return null; }
+            if (state.cancel == null) { _log.LogInfo(report.ToString()); _log.LogWarning("Sign buttons: the text box's Cancel button wasn't found, no buttons added"); return null; }
             _vanillaPanel = (RectTransform)state.cancel.transform.parent;
             _vanillaGrown = false;
             _kept.Clear();

@@ -32,9 +32,9 @@ namespace SecondServer
             static void Prefix(TextReceiver sign, ref int charLimit)
             {
                 if (!(sign is Sign)) return;
-                int l = Limit.Value;
-                if (l == 0) charLimit = 0;
-                else if (charLimit > 0 && l > charLimit) charLimit = l;
+                int limit = Limit.Value;
+                if (limit == 0) charLimit = 0;
+                else if (charLimit > 0 && limit > charLimit) charLimit = limit;
             }
         }
     }
