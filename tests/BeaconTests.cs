@@ -1,5 +1,5 @@
 /*
- * J17-J20 beacons: spawns refused inside beacon and trophy rings (the game's spawn paths called as
+ * Beacons: spawns refused inside beacon and trophy rings (the game's spawn paths called as
  * it calls them), trophy ring markers with lift and posts drawn by frames in build mode, SeneaL's
  * build panel price and Norse Sense's overlay and spawner markers. Beacons sit at the origin.
  */

@@ -1,5 +1,5 @@
 /*
- * J3 fists, J4 menu damage, J5 piece health, J13 food values, J14 Rested and J15 shield block, each
+ * Fists, menu damage, piece health, food values, Rested and shield block, each
  * driven through the game stand-in's own calls (damage, piece wake-up, food totals, status effects
  * over frames, block power and tooltips) with the plug-in loaded.
  */

@@ -1,6 +1,6 @@
 /*
- * J9 items kept at death, J10 grave slots on the game's Take All, J11 with SeneaL UI's smart grab
- * and Take All button, J12 Eikthyr's Surtling Core: deaths, grave looting and a boss kill driven
+ * Items kept at death, grave slots on the game's Take All and with SeneaL UI's smart grab and
+ * Take All button, Eikthyr's Surtling Core: deaths, grave looting and a boss kill driven
  * through the game stand-in (SetHealth(0), Container.Interact, the Take All answer, CharacterDrop).
  */
 using System;

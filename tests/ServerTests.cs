@@ -1,5 +1,5 @@
 /*
- * J16 server status file (frames on a dedicated server) and J21 an admin's changed synced settings
+ * Server status file (frames on a dedicated server) and an admin's changed synced settings
  * sent to the server's end when SeneaL UI's mods view closes. A 61 s frame passes any write deadline
  * left by a test.
  */

@@ -1,5 +1,5 @@
 /*
- * J6 sign character limit, J7 sign buttons in the game's text box, J8 in SeneaL UI's dialog: a
+ * Sign character limit, sign buttons in the game's text box and in SeneaL UI's dialog: a
  * player uses a sign, which asks a fresh TextInput (its own panel, so SignButtons builds its row
  * anew) for its text; SeneaL UI's "Replace text box" decides which box opens.
  */

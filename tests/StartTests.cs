@@ -1,5 +1,5 @@
 /*
- * J1 start and J2 settings migration: the plug-in as the Chainloader stand-in loaded it, with the
+ * Start and settings migration: the plug-in as the Chainloader stand-in loaded it, with the
  * old-style config that Host wrote before the load as the migration's input.
  */
 using System.IO;
